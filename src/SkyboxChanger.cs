@@ -1,0 +1,23 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class SkyboxChanger : MonoBehaviour
+{
+    public Material[] Skyboxes;
+
+    private Dropdown _dropdown;
+
+    public void Awake()
+    {
+        _dropdown = GetComponent<Dropdown>();
+    }
+
+    public void ChangeSkybox()
+    {
+
+        // Dropdown option order must match Skyboxes order, one material per option.
+        RenderSettings.skybox = Skyboxes[_dropdown.value];
+
+    }
+
+}
