@@ -169,6 +169,7 @@ public class NMSMapping : MonoBehaviour
             try
             {
                 var root = JsonUtility.FromJson<RootData>(this.JSONExportedSave.text);
+                this.Unload();
                 this.LoadFromData(root);
             }
             catch
@@ -210,7 +211,7 @@ public class NMSMapping : MonoBehaviour
                 NotifyPOIEntryChanged(v);
             }
         }
-        this.data = null;
+        this.data = new RootData();
         m_indexA = -1;
         m_indexB = -1;
         m_indexC = -1;
@@ -233,18 +234,9 @@ public class NMSMapping : MonoBehaviour
                 var toRemove = new List<POIEntry>();
                 foreach (var v in newData.entries)
                 {
-                    if (!v.deleted)
+                    if (v.deleted && !HasReferences(v))
                     {
-                        // Visuals are added on every pass of the loop, so a live entry can be
-                        // instantiated once per pass.
-                        AddVisuals(v);
-                    }
-                    else
-                    {
-                        if (!HasReferences(v))
-                        {
-                            toRemove.Add(v);
-                        }
+                        toRemove.Add(v);
                     }
                 }
                 repeat = toRemove.Count > 0;
@@ -254,6 +246,11 @@ public class NMSMapping : MonoBehaviour
                     newData.entries.Remove(v);
                     Debug.Log($"Removed index {v.index} because it was undereferenced");
                 }
+            }
+
+            foreach (var v in newData.entries.Where(e => !e.deleted))
+            {
+                AddVisuals(v);
             }
         }
 
@@ -440,14 +437,12 @@ public class NMSMapping : MonoBehaviour
             entry.indexB = m_indexB;
             entry.indexC = m_indexC;
             entry.indexD = m_indexD;
-            // Called before the distances are parsed, so NaN checks here still see the previous
-            // distances.
-            EnsurePlaceholders(ref entry, true);
 
             entry.distA = GetFloatDist(ADistText.text);
             entry.distB = GetFloatDist(BDistText.text);
             entry.distC = GetFloatDist(CDistText.text);
             entry.distD = GetFloatDist(DDistText.text);
+            EnsurePlaceholders(ref entry, true);
             entry.name = Name.text;
             Vector3 TargetPos = SelectionCursor.transform.position;
             var newPos = GetRandomPositionAroundCursors();
@@ -499,8 +494,7 @@ public class NMSMapping : MonoBehaviour
     }
 
     /// <summary>
-    /// A negative index is replaced by a random list position, not an entry index; the result only
-    /// equals an entry index when indices line up with positions. With an empty list it stays -1.
+    /// A negative index is replaced by the index of a random entry. With an empty list it stays -1.
     /// </summary>
     int TryEnsureValidIndex(int index)
     {
@@ -508,7 +502,7 @@ public class NMSMapping : MonoBehaviour
         {
             if (data.entries.Count > 0)
             {
-                return m_rand.Next(0, data.entries.Count);
+                return data.entries[m_rand.Next(0, data.entries.Count)].index;
             }
             return -1;
         }
