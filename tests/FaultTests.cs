@@ -42,6 +42,6 @@ public class FaultTests : Session
     public void ImportingJsonTakesTheOldMarkersAway()
     {
         var screen = Run("press Add", "press SaveToJSON", "press Add", "press LoadFromJSON");
-        Assert.Equal(1, Regex.Matches(screen, "marker #").Count);
+        Assert.Single(Regex.Matches(screen, "marker #"));
     }
 }
