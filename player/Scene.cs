@@ -159,7 +159,7 @@ public class Scene
         }
     }
 
-    public void Frames(int count)
+    private void Frames(int count)
     {
         for (int i = 0; i < count; i++)
         {

@@ -63,12 +63,12 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        A = 97,
-        D = 100,
-        E = 101,
-        Q = 113,
-        S = 115,
-        W = 119,
+        A,
+        D,
+        E,
+        Q,
+        S,
+        W,
     }
 
     public static class Input

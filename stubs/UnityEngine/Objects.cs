@@ -28,7 +28,6 @@ namespace UnityEngine
             var root = original as GameObject ?? (original as Component).gameObject;
             var copies = new Dictionary<Object, Object>();
             var copy = CopyTree(root, copies);
-            copy.name = root.name + "(Clone)";
             foreach (var pair in copies)
             {
                 if (pair.Key is Component && !(pair.Key is Transform))
