@@ -1019,10 +1019,16 @@ public class NMSMapping : MonoBehaviour
 
     /// <summary>
     /// The time label shows distance divided by 4.16666651 units per second; 250 shows 0:1:0.
+    /// A NaN distance (no distance) leaves the label empty.
     /// </summary>
     void SetDistText(InputField i, Text t, float val)
     {
         i.text = val.ToString();
+        if (float.IsNaN(val))
+        {
+            t.text = "";
+            return;
+        }
         var ts = TimeSpan.FromSeconds((val / 4.16666651f));
         t.text = $"Distance in time: {ts.Hours}:{ts.Minutes}:{ts.Seconds}";
     }

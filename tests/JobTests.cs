@@ -28,6 +28,9 @@ public class JobTests : Session
         Assert.Contains("Name [First] type Origin", screen);
         Assert.Contains($"cursor SelectionCursor {At(0)}", screen);
         Assert.Matches(@"\nA \[\d+\] Distance in time: 0:\d:\d+", screen);
+
+        Run("type json {\"entries\":[{\"index\":0,\"distA\":\"NaN\"}]}", "press LoadFromJSON");
+        Assert.Contains("\nA [NaN] \nB [0] ", Run("click 0"));
     }
 
     [Fact]
