@@ -274,7 +274,6 @@ public class NMSMapping : MonoBehaviour
 
         try
         {
-            var filePath = GetFilePath();
             string t = null;
             if (PlayerPrefs.HasKey($"Data{slot}"))
             {
@@ -404,7 +403,7 @@ public class NMSMapping : MonoBehaviour
             // Only notify those that really exist, no new index etc.
             if (oldEntry.index >= 0)
             {
-                POIEntry newEntry = new POIEntry();
+                POIEntry newEntry = null;
                 int pos = -1;
                 if (TryFindEntry(oldEntry.index, out newEntry, out pos))
                 {
@@ -421,7 +420,7 @@ public class NMSMapping : MonoBehaviour
     /// </summary>
     public void UpdateSelected()
     {
-        POIEntry entry = new POIEntry();
+        POIEntry entry = null;
         int pos = -1;
         if (TryFindEntry(m_indexCurrent, out entry, out pos))
         {
@@ -444,7 +443,6 @@ public class NMSMapping : MonoBehaviour
             entry.distD = GetFloatDist(DDistText.text);
             EnsurePlaceholders(ref entry, true);
             entry.name = Name.text;
-            Vector3 TargetPos = SelectionCursor.transform.position;
             var newPos = GetRandomPositionAroundCursors();
             entry.x = newPos.x;
             entry.y = newPos.y;
@@ -457,8 +455,7 @@ public class NMSMapping : MonoBehaviour
     {
         if (SelectionCursor != null)
         {
-            var q0 = Quaternion.AngleAxis(pitch, Vector3.right);
-            var forward = Quaternion.AngleAxis(yaw, Vector3.up) * q0 * Vector3.forward;
+            var forward = Quaternion.AngleAxis(yaw, Vector3.up) * Quaternion.AngleAxis(pitch, Vector3.right) * Vector3.forward;
             var pivotPos = forward * camDist;
             Quaternion targetRot = Quaternion.LookRotation(forward, Vector3.up);
 
@@ -543,7 +540,7 @@ public class NMSMapping : MonoBehaviour
             fakeAnchor = ToArray(GetRandomPositionAroundCursors());
             if (randomizeDistIfNaN && float.IsNaN(anchorDist))
             {
-                anchorDist = (float)m_rand.Next(50, 500);
+                anchorDist = m_rand.Next(50, 500);
             }
         }
     }
@@ -567,20 +564,16 @@ public class NMSMapping : MonoBehaviour
     /// </summary>
     POIEntry CreatePOI(POIType type, Vector3 initialPos)
     {
-        var indexOfA = m_indexA;
-        var indexOfB = m_indexB;
-        var indexOfC = m_indexC;
-        var indexOfD = m_indexD;
         var newEntry = new POIEntry()
         {
             index = ++data.lastIndex,
-            indexA = TryEnsureValidIndex(indexOfA),
+            indexA = TryEnsureValidIndex(m_indexA),
             distA = GetFloatDist(ADistText.text),
-            indexB = TryEnsureValidIndex(indexOfB),
+            indexB = TryEnsureValidIndex(m_indexB),
             distB = GetFloatDist(BDistText.text),
-            indexC = TryEnsureValidIndex(indexOfC),
+            indexC = TryEnsureValidIndex(m_indexC),
             distC = GetFloatDist(CDistText.text),
-            indexD = TryEnsureValidIndex(indexOfD),
+            indexD = TryEnsureValidIndex(m_indexD),
             distD = GetFloatDist(DDistText.text),
             type = type,
             name = String.IsNullOrEmpty(Name.text) ? "Unnamed" : Name.text,
@@ -702,7 +695,7 @@ public class NMSMapping : MonoBehaviour
 
                 Vector3 aResult = Vector3.zero;
                 {
-                    Vector3 aTarget, aTargetPos;
+                    Vector3 aTarget;
                     {
                         value++;
                         // A real anchor needs both a non-negative index and a non-NaN distance;
@@ -732,7 +725,7 @@ public class NMSMapping : MonoBehaviour
 
                 Vector3 bResult = Vector3.zero;
                 {
-                    Vector3 bTarget, bTargetPos;
+                    Vector3 bTarget;
                     {
                         value++;
                         var anchor = IsValidAnchor(entry.indexB, entry.distB) ? GetPos(poiB, center) : ToVector(entry.fakeAnchorB);
@@ -753,7 +746,7 @@ public class NMSMapping : MonoBehaviour
 
                 Vector3 cResult = Vector3.zero;
                 {
-                    Vector3 cTarget, cTargetPos;
+                    Vector3 cTarget;
                     {
                         value++;
                         var anchor = IsValidAnchor(entry.indexC, entry.distC) ? GetPos(poiC, center) : ToVector(entry.fakeAnchorC);
@@ -774,7 +767,7 @@ public class NMSMapping : MonoBehaviour
 
                 Vector3 dResult = Vector3.zero;
                 {
-                    Vector3 dTarget, dTargetPos;
+                    Vector3 dTarget;
                     {
                         value++;
                         var anchor = IsValidAnchor(entry.indexD, entry.distD) ? GetPos(poiD, center) : ToVector(entry.fakeAnchorD);
@@ -799,8 +792,7 @@ public class NMSMapping : MonoBehaviour
                     averageTarget += GetRandomPositionAroundCursors();
                 }
 
-                var averageEnum = 4;
-                averageTarget /= averageEnum;
+                averageTarget /= 4;
 
                 float rate = 0.6f;
                 // A rate of 0.6 moves 60% toward the target per tick. Example: centre 0 and target
