@@ -293,15 +293,15 @@ public class NMSMapping : MonoBehaviour
         LoadFromData(data);
     }
 
-    float GetDistance(int fallbackA, int fallbackB)
+    float GetDistance(int indexStart, int indexEnd)
     {
         POIEntry poiStart = null;
         int posStart = -1;
-        if (TryFindEntry(fallbackA, out poiStart, out posStart))
+        if (TryFindEntry(indexStart, out poiStart, out posStart))
         {
             POIEntry poiEnd = null;
             int posEnd = -1;
-            if (TryFindEntry(fallbackB, out poiEnd, out posEnd))
+            if (TryFindEntry(indexEnd, out poiEnd, out posEnd))
             {
                 return (GetPos(poiStart, Vector3.zero) - GetPos(poiEnd, Vector3.zero)).magnitude;
             }
@@ -691,13 +691,13 @@ public class NMSMapping : MonoBehaviour
                 Vector3 center = GetPos(entry, Vector3.zero);
 
                 Vector3 averageTarget = Vector3.zero;
-                int value = 0;
+                int candidateCount = 0;
 
                 Vector3 aResult = Vector3.zero;
                 {
                     Vector3 aTarget;
                     {
-                        value++;
+                        candidateCount++;
                         // A real anchor needs both a non-negative index and a non-NaN distance;
                         // otherwise the stored fake anchor position is used instead.
                         var anchor = IsValidAnchor(entry.indexA, entry.distA) ? GetPos(poiA, center) : ToVector(entry.fakeAnchorA);
@@ -727,7 +727,7 @@ public class NMSMapping : MonoBehaviour
                 {
                     Vector3 bTarget;
                     {
-                        value++;
+                        candidateCount++;
                         var anchor = IsValidAnchor(entry.indexB, entry.distB) ? GetPos(poiB, center) : ToVector(entry.fakeAnchorB);
                         bTarget = anchor - center;
                         if (bTarget.magnitude == 0)
@@ -748,7 +748,7 @@ public class NMSMapping : MonoBehaviour
                 {
                     Vector3 cTarget;
                     {
-                        value++;
+                        candidateCount++;
                         var anchor = IsValidAnchor(entry.indexC, entry.distC) ? GetPos(poiC, center) : ToVector(entry.fakeAnchorC);
                         cTarget = anchor - center;
                         if (cTarget.magnitude == 0)
@@ -769,7 +769,7 @@ public class NMSMapping : MonoBehaviour
                 {
                     Vector3 dTarget;
                     {
-                        value++;
+                        candidateCount++;
                         var anchor = IsValidAnchor(entry.indexD, entry.distD) ? GetPos(poiD, center) : ToVector(entry.fakeAnchorD);
                         dTarget = anchor - center;
                         if (dTarget.magnitude == 0)
@@ -785,9 +785,8 @@ public class NMSMapping : MonoBehaviour
                     }
                 }
 
-                // value always reaches 4 by this point, so this padding loop does not run as
-                // written.
-                for (int i = value; i < 4; i++)
+                // candidateCount always reaches 4 by this point, so this padding loop does not run.
+                for (int i = candidateCount; i < 4; i++)
                 {
                     averageTarget += GetRandomPositionAroundCursors();
                 }
