@@ -3,7 +3,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
-/// Empty behaviour with no fields or logic of its own.
+/// Marks the selection or an anchor (A to D); NMSMapping moves it onto the chosen place and hides
+/// it when there is none.
 /// </summary>
 public class Cursor : MonoBehaviour
 {

@@ -28,7 +28,7 @@ public class POIEntry
     public float distC;
     public float distD;
     /// <summary>
-    /// NMSMapping.POIType must be serializable for this field to save.
+    /// Saved as the enum's number, so POIType's values must not change.
     /// </summary>
     public NMSMapping.POIType type;
     public float x;
@@ -36,7 +36,8 @@ public class POIEntry
     public float z;
     public bool settled;
     /// <summary>
-    /// Deleted entries stay in the list, flagged rather than removed.
+    /// Set on an entry being deleted so its marker removes itself; a load drops deleted entries
+    /// that no anchor names.
     /// </summary>
     public bool deleted;
 

@@ -254,8 +254,8 @@ public class NMSMapping : MonoBehaviour
             }
         }
 
-        // With more than one entry, index 1 is selected; indices come from ++lastIndex, so the
-        // first created entry is likely index 1.
+        // With more than one entry, index 1 is selected; indices come from ++lastIndex starting
+        // at -1, so that is the second entry created.
         if (newData.entries.Count > 1)
         {
             SetSelectedIndex(1);
