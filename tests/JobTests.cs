@@ -5,12 +5,12 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// One test a job of ../shared/JOBS.md, typed as a user would at the start.
+/// One test for each thing a user does with the map, typed as a user would at the start.
 /// </summary>
 public class JobTests : Session
 {
     [Fact]
-    public void J1_AddGivesTheNextIndexTheTypedFieldsAndSelectsIt()
+    public void AddGivesTheNextIndexTheTypedFieldsAndSelectsIt()
     {
         var screen = Run("press Add", "type name Home", "choose type Base", "type a 100", "press Add");
         Assert.Contains("marker #1 Base \"Home\"", screen);
@@ -20,7 +20,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J2_ClickingAMarkerSelectsItsPlace()
+    public void ClickingAMarkerSelectsItsPlace()
     {
         Run("type name First", "press Add", "type name Second", "choose type Gold", "press Add");
         var screen = Run("click 0", "wait 1");
@@ -34,7 +34,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J3_PickingAnAnchorMovesItsCursorAndSamplesTheDistance()
+    public void PickingAnAnchorMovesItsCursorAndSamplesTheDistance()
     {
         Run("press Add", "press Add", "press Add");
         Assert.Contains("mode SetB, cursor image SetB", Run("press SetB"));
@@ -45,7 +45,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J4_UpdateSelectedWritesThePanelIntoThePlace()
+    public void UpdateSelectedWritesThePanelIntoThePlace()
     {
         Run("press Add", "choose type Copper", "press Add");
         Run("type name Mine", "type a 1:00", "type b 1:02:03", "type c 300", "type d 400", "press UpdateSelected");
@@ -59,7 +59,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J5_APlaceOnFourOriginsSettlesWhereItsDistancesAgree()
+    public void APlaceOnFourOriginsSettlesWhereItsDistancesAgree()
     {
         Run("press Add", "press Add", "press Add", "press Add");
         var target = new Vector3(100, -300, -400);
@@ -74,7 +74,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J6_DeleteTakesTheSelectedPlaceAndItsMarker()
+    public void DeleteTakesTheSelectedPlaceAndItsMarker()
     {
         Run("press Add", "press Add");
         var screen = Run("press Delete");
@@ -83,7 +83,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J7_SaveLoadsBackInTheNextRunAndAnEmptySlotIsEmpty()
+    public void SaveLoadsBackInTheNextRunAndAnEmptySlotIsEmpty()
     {
         Run("type name One", "press Add", "type name Two", "press Add", "press Save 3");
         Scene = new Scene();
@@ -95,7 +95,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J8_JsonExportsAndImportsAndBadJsonChangesNothing()
+    public void JsonExportsAndImportsAndBadJsonChangesNothing()
     {
         var json = Regex.Match(Run("type name Far", "press Add", "press SaveToJSON"), @"JSON \[(.*)\]").Groups[1].Value;
         Assert.Contains("\"name\":\"Far\"", json);
@@ -108,7 +108,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J9_UnloadClearsTheMap()
+    public void UnloadClearsTheMap()
     {
         Run("press Add", "press Add");
         var screen = Run("press Unload", "wait 1");
@@ -117,7 +117,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J10_KeysTurnAndZoomTheCameraUnlessAFieldHasFocus()
+    public void KeysTurnAndZoomTheCameraUnlessAFieldHasFocus()
     {
         Run("press Add", "wait 100");
         var settled = Regex.Match(Scene.Screen(), "camera.*").Value;
@@ -130,7 +130,7 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J11_ReadOutsShowAnchorDistancesAndNames()
+    public void ReadOutsShowAnchorDistancesAndNames()
     {
         Run("type name Zero", "press Add", "type name One", "press Add", "type name Two", "press Add");
         Run("click 2", "type name", "type a 60", "press UpdateSelected");
@@ -141,13 +141,13 @@ public class JobTests : Session
     }
 
     [Fact]
-    public void J12_TheSkyboxDropdownChangesTheSkybox()
+    public void TheSkyboxDropdownChangesTheSkybox()
     {
         Assert.Contains("skybox Night", Run("choose skybox 2"));
     }
 
     [Fact]
-    public void J13_LabelsFaceTheCamera()
+    public void LabelsFaceTheCamera()
     {
         var screen = Run("press Add", "key DS 12");
         var facing = Regex.Match(screen, @"camera .* facing (.*)").Groups[1].Value;
